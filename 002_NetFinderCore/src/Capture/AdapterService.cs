@@ -60,11 +60,9 @@ public static class AdapterService
         var result = new List<AdapterInfo>();
         foreach (var dev in CaptureDeviceList.New().OfType<LibPcapLiveDevice>())
         {
-            // Devices whose name carries no {GUID} cannot be joined to a NetworkInterface and are
-            // skipped.
-            var guid = ExtractGuid(dev.Name);
-            if (guid is null) continue;
-            if (!nics.TryGetValue(guid.ToUpperInvariant(), out var nic)) continue;
+            // Npcap names carry the {GUID}; libpcap names (eth0) are the interface's own Id.
+            var key = ExtractGuid(dev.Name) ?? dev.Name;
+            if (!nics.TryGetValue(key.ToUpperInvariant(), out var nic)) continue;
             // Loopback and tunnel interfaces have no Ethernet segment to discover on.
             if (nic.NetworkInterfaceType is NetworkInterfaceType.Loopback
                                         or NetworkInterfaceType.Tunnel) continue;
@@ -117,7 +115,8 @@ public static class AdapterService
             index = v4.Index;
             dhcp = v4.IsDhcpEnabled;
         }
-        catch (NetworkInformationException) { /* adapter without IPv4 stack */ }
+        catch (Exception ex) when (ex is NetworkInformationException
+                                       or PlatformNotSupportedException) { /* no IPv4 stack, or no DHCP flag off Windows */ }
 
         var v4Addrs = props.UnicastAddresses
             .Where(u => u.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)

@@ -38,13 +38,13 @@ public static class IPv4Util
     }
 
     /// <summary>Chave /24 de um IP (para classificar sub-rede de gateways candidatos).</summary>
-    public static string Slash24Key(IPAddress ip)
+    public static string Slash24Key(this IPAddress ip)
     {
         var b = ip.GetAddressBytes();
         return $"{b[0]}.{b[1]}.{b[2]}.0/24";
     }
 
-    public static IPAddress WithHost(IPAddress ip, byte host)
+    public static IPAddress WithHost(this IPAddress ip, byte host)
     {
         var b = ip.GetAddressBytes();
         b[3] = host;

@@ -4,7 +4,7 @@ namespace NetFinder.Core.Net;
 
 public static partial class MacUtil
 {
-    /// <summary>Formata como AA-BB-CC-DD-EE-FF (maiúsculo).</summary>
+    /// <summary>Formata como aa:bb:cc:dd:ee:ff (minúsculo).</summary>
     public static string Format(PhysicalAddress mac)
         => Format(mac.GetAddressBytes());
 
