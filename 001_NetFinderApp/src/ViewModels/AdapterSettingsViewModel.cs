@@ -337,7 +337,7 @@ public sealed partial class AdapterSettingsViewModel : ObservableObject
         // If the saved adapter id is no longer listed, this falls back to the adapter the dialog
         // was opened for.
         var adapter = AdapterService.GetAdapters()
-            .FirstOrDefault(a => string.Equals(a.Id, original.Value.Adapter, StringComparison.OrdinalIgnoreCase))
+            .FirstOrDefault(a => string.Equals(a.Id, original.Value.InterfaceId, StringComparison.OrdinalIgnoreCase))
             ?? _adapter;
 
         var confirm = MessageBox.Show($"Put {adapter.FriendlyName} back to: {original.Value.Settings.Describe()}?",
@@ -372,7 +372,7 @@ public sealed partial class AdapterSettingsViewModel : ObservableObject
         // The stored adapter id wins over the hint. An exception is thrown only when neither is
         // available.
         var adapter = AdapterService.GetAdapters()
-            .FirstOrDefault(a => string.Equals(a.Id, original.Adapter, StringComparison.OrdinalIgnoreCase))
+            .FirstOrDefault(a => string.Equals(a.Id, original.InterfaceId, StringComparison.OrdinalIgnoreCase))
             ?? adapterHint
             ?? throw new InvalidOperationException($"Adapter {original.Item2} not found.");
 

@@ -832,7 +832,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private bool IsConflictIp(System.Net.IPAddress? ip)
         => ip is not null && Issues.Any(x =>
-            x.Active && x.Kind == HealthKind.AddressConflict && ip.Equals(x.Ip));
+            x.Active && x.Kind == HealthKind.IpConflict && ip.Equals(x.Ip));
 
     private void UpdateHealthText()
     {
