@@ -62,5 +62,9 @@ public sealed class PacketContext
     public ushort EtherTypeOrLength =>
         Data.Length < 14 ? (ushort)0 : BinaryPrimitives.ReadUInt16BigEndian(Data.AsSpan(12, 2));
 
-    public byte[]? UdpPayload => Udp?.PayloadData;
+    /// <summary>
+    /// PacketDotNet parses ports 67/68 into a DhcpV4Packet, which leaves PayloadData empty; the
+    /// payload is then that packet's bytes.
+    /// </summary>
+    public byte[]? UdpPayload => Udp?.PayloadData ?? Udp?.PayloadPacket?.Bytes;
 }

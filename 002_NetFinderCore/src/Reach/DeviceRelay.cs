@@ -111,8 +111,9 @@ public sealed class DeviceRelay : IDisposable
         {
             ReadOnlySpan<byte> s = data.Span;
             int headerEnd = s.IndexOf("\r\n\r\n"u8);
-            // With no blank line in the chunk, the whole chunk is searched as headers.
-            ReadOnlySpan<byte> headers = headerEnd < 0 ? s : s[..headerEnd];
+            // With no blank line in the chunk, the whole chunk is searched as headers. The last
+            // header keeps its line ending, so a Host: sent last (or alone) still matches.
+            ReadOnlySpan<byte> headers = headerEnd < 0 ? s : s[..(headerEnd + 2)];
             int at = IndexOfIgnoreCase(headers, find);
             if (at < 0) return data;
             byte[] output = new byte[data.Length - find.Length + replace.Length];
