@@ -29,10 +29,9 @@ internal static class TestKit
         return new DeviceRegistry(() => oui, () => brands);
     }
 
-    /// <summary>A context whose sent frames land in <paramref name="sent"/>.</summary>
-    public static ScanContext Context(DeviceRegistry registry, List<byte[]>? sent = null, bool passive = false) =>
-        new(Adapter(), registry, Brands(), new ScanOptions { PassiveOnly = passive },
-            f => { lock (sent ?? []) sent?.Add(f); }, _ => { });
+    /// <summary>A context over the test adapter that sends nowhere.</summary>
+    public static ScanContext Context(DeviceRegistry registry, bool passive = false) =>
+        new(Adapter(), registry, Brands(), new ScanOptions { PassiveOnly = passive }, _ => { }, _ => { });
 
     public static PacketContext Packet(byte[] frame) => new(frame, DateTime.Now);
 

@@ -80,7 +80,7 @@ public sealed class TempIpManager
 
     private void Save()
     {
-        List<Entry> entries = Current.ToList();
+        IReadOnlyList<Entry> entries = Current;
         try
         {
             if (entries.Count == 0) File.Delete(_stateFile);
