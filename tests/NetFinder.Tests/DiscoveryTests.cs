@@ -141,6 +141,27 @@ public class DiscoveryTests
     }
 
     [Fact]
+    public async Task DeepSweepNarrowsAWideRangeToSlash20()
+    {
+        var brands = TestKit.Brands();
+        brands.File.DeepScanRanges = ["172.20.0.0/16"];
+        var registry = TestKit.Registry(brands);
+        int deep = 0;
+        var swept = new TaskCompletionSource();
+        var ctx = new ScanContext(TestKit.Adapter(), registry, brands, new ScanOptions { DeepSweep = true },
+            f => { if (f[38] == 172 && f[39] == 20) Interlocked.Increment(ref deep); },
+            m => { if (m.Contains("deep sweep")) swept.TrySetResult(); });
+        ctx.Report(new DeviceObservation { Mac = DeviceMac, IPv4 = IPAddress.Parse("10.99.0.1"), Source = "MNDP" });
+
+        using var cts = new CancellationTokenSource();
+        await new RouterAddressProbePlugin().RunActiveAsync(ctx, cts.Token);
+        await swept.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        cts.Cancel();
+
+        Assert.Equal(16 * 254, deep);
+    }
+
+    [Fact]
     public void UbiquitiReplyNamesTheDeviceAndPutsLinkLocalLast()
     {
         var tlvs = new List<byte>();

@@ -37,6 +37,38 @@ public class HealthTests
     }
 
     [Fact]
+    public async Task ConflictCheckGoesOnAfterAProbeFails()
+    {
+        var plugin = new HealthPlugin();
+        bool failed = false;
+        ScanContext ctx = null!;
+        // The first ARP probe fails, as when the adapter goes away for a moment; later probes
+        // are answered by both devices on the probed address.
+        ctx = new ScanContext(TestKit.Adapter(), TestKit.Registry(), TestKit.Brands(), new ScanOptions(), f =>
+        {
+            if (f[12] != 0x08 || f[13] != 0x06) return;
+            if (!failed) { failed = true; throw new IOException("adapter gone"); }
+            var target = new IPAddress(f.AsSpan(38, 4));
+            plugin.OnPacket(Claim("00:00:5e:00:53:01", target.ToString()), ctx);
+            plugin.OnPacket(Claim("00:00:5e:00:53:77", target.ToString()), ctx);
+        }, _ => { });
+        using var cts = new CancellationTokenSource();
+        _ = plugin.RunActiveAsync(ctx, cts.Token);
+
+        foreach (string ip in new[] { "10.99.0.9", "10.99.0.10" })
+        {
+            plugin.OnPacket(Claim("00:00:5e:00:53:01", ip), ctx);
+            plugin.OnPacket(Claim("00:00:5e:00:53:77", ip), ctx);
+        }
+        await Task.Delay(3000);
+        cts.Cancel();
+
+        Assert.True(failed);
+        var verified = Assert.Single(ctx.Health.Snapshot(), i => i.Key == "conflict:10.99.0.10");
+        Assert.Equal("IP conflict on 10.99.0.10", verified.Title);
+    }
+
+    [Fact]
     public void TheSameBroadcastEightTimesInASecondLooksLikeALoop()
     {
         var plugin = new HealthPlugin();

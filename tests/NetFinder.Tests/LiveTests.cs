@@ -5,6 +5,7 @@ using System.Text;
 using NetFinder.Core.Capture;
 using NetFinder.Core.Discovery;
 using NetFinder.Core.Reach;
+using NetFinder.Core.Reach.UserStack;
 
 namespace NetFinder.Tests;
 
@@ -124,6 +125,54 @@ public class LiveTests
             Assert.Contains($"\r\nLocation: http://127.0.0.1:{url.Port}/login\r\n", reply);
         }
         finally { web.Stop(); }
+    }
+
+    [Fact]
+    public async Task UserStackAcksARepeatedSynAckAndResendsLostData()
+    {
+        // The test plays a device at 192.168.88.2 on nf1, an address no kernel here answers for.
+        AdapterInfo nf1 = Nf("nf1");
+        IPAddress deviceIp = IPAddress.Parse("192.168.88.2");
+        var fromUs = new BlockingCollection<TcpSegment>();
+        using var wire = CaptureSession.Open(nf1, $"tcp and dst host {deviceIp}");
+        wire.PacketArrived += p => { if (Frames.ParseTcp(p.Data) is { } s) fromUs.Add(s); };
+        wire.Start();
+        using var host = VirtualHost.Start(Nf("nf0"), IPAddress.Parse("192.168.88.250"));
+        UserTcpConnection conn = host.Connect(deviceIp, 80, nf1.Mac);
+
+        TcpSegment syn = fromUs.TryTake(out var first, TimeSpan.FromSeconds(3)) ? first : throw new TimeoutException("no SYN");
+        TcpSegment Next()
+        {
+            // Our SYN is sent again when the capture is slow to hand over the SYN-ACK; those
+            // repeats are skipped.
+            while (fromUs.TryTake(out var s, TimeSpan.FromSeconds(3)))
+                if (s.Flags != TcpFlags.Syn) return s;
+            throw new TimeoutException("nothing sent");
+        }
+        void Reply(uint seq, TcpFlags flags, byte[] payload) => wire.Send(Frames.Tcp(nf1.Mac, host.Mac, syn.DstIp, syn.SrcIp, 1,
+            80, syn.SrcPort, seq, syn.Seq + 1, flags, 65535, payload, flags.HasFlag(TcpFlags.Syn) ? (ushort)1460 : (ushort)0));
+
+        Reply(1000, TcpFlags.Syn | TcpFlags.Ack, []);
+        TcpSegment ack = Next();
+        Assert.Equal((TcpFlags.Ack, 1001u), (ack.Flags, ack.Ack));
+        await conn.Connected.WaitAsync(TimeSpan.FromSeconds(2));
+        // Our handshake ACK was lost: the device sends its SYN-ACK again and must be answered.
+        Reply(1000, TcpFlags.Syn | TcpFlags.Ack, []);
+        ack = Next();
+        Assert.Equal((TcpFlags.Ack, 1001u), (ack.Flags, ack.Ack));
+
+        // Our data is lost while the device keeps talking; the bare ACKs we send back must not
+        // hold off the retransmission.
+        conn.Send("hello"u8);
+        Assert.Equal("hello"u8.ToArray(), Next().Payload.ToArray());
+        bool resent = false;
+        for (uint i = 0; i < 15 && !resent; i++)
+        {
+            Reply(1001 + i, TcpFlags.Ack | TcpFlags.Psh, [(byte)'x']);
+            await Task.Delay(200);
+            while (fromUs.TryTake(out var s)) resent |= s.Payload.Span.SequenceEqual("hello"u8);
+        }
+        Assert.True(resent);
     }
 
     [Fact]

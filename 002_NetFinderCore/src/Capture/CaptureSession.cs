@@ -94,8 +94,10 @@ public sealed class CaptureSession : IDisposable
                 ReadTimeout = 50
             });
         }
-        // Throws on an invalid filter expression, after the device has already been opened.
-        device.Filter = filter;
+        // Throws on an invalid filter expression, after the device has already been opened, so the
+        // handle is closed before the error goes to the caller.
+        try { device.Filter = filter; }
+        catch { device.Close(); throw; }
         return new CaptureSession(device, promiscuous, maxPacketsPerSecond, maxUnicastPerSecond);
     }
 

@@ -35,9 +35,9 @@ public sealed class HealthBoard
         {
             var resolved = old with { Active = false };
             // Resolved entries stay in the dictionary, so Snapshot still lists them and Report can
-            // revive them.
-            _issues[key] = resolved;   // kept as history, can report again later
-            Changed?.Invoke(resolved);
+            // revive them. Only the copy read above is replaced, so a report made meanwhile wins.
+            if (_issues.TryUpdate(key, resolved, old))   // kept as history, can report again later
+                Changed?.Invoke(resolved);
         }
     }
 

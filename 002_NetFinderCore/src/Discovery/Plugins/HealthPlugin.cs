@@ -388,33 +388,38 @@ public sealed class HealthPlugin : IDiscoveryPlugin, IOwnFrameObserver
 
     private async Task VerifyLoopAsync(ScanContext ctx, CancellationToken ct)
     {
-        try
+        // A failed probe or report ends only this pass; the loop starts again with the next
+        // queued address, so later conflicts are still verified.
+        while (!ct.IsCancellationRequested)
         {
-            foreach (var ip in _verifyQueue.GetConsumingEnumerable(ct))
+            try
             {
-                // Registered before the first probe so no answer is missed; the same dictionary is
-                // read after it is removed.
-                var answers = _verifying[ip] = new();
-                try
+                foreach (var ip in _verifyQueue.GetConsumingEnumerable(ct))
                 {
-                    // Two probes 400 ms apart so a sleeping device gets a second
-                    // chance; the answers are collected in HandleArp.
-                    ctx.Send(PacketBuilder.ArpRequest(ctx.OurMac, IPAddress.Any, ip));
-                    await Task.Delay(400, ct);
-                    ctx.Send(PacketBuilder.ArpRequest(ctx.OurMac, IPAddress.Any, ip));
-                    await Task.Delay(1500, ct);
-                }
-                finally { _verifying.TryRemove(ip, out _); }
+                    // Registered before the first probe so no answer is missed; the same dictionary is
+                    // read after it is removed.
+                    var answers = _verifying[ip] = new();
+                    try
+                    {
+                        // Two probes 400 ms apart so a sleeping device gets a second
+                        // chance; the answers are collected in HandleArp.
+                        ctx.Send(PacketBuilder.ArpRequest(ctx.OurMac, IPAddress.Any, ip));
+                        await Task.Delay(400, ct);
+                        ctx.Send(PacketBuilder.ArpRequest(ctx.OurMac, IPAddress.Any, ip));
+                        await Task.Delay(1500, ct);
+                    }
+                    finally { _verifying.TryRemove(ip, out _); }
 
-                var macs = DistinctDevices(answers.Keys, ctx);
-                // Unlike the passive check, only devices that answered now count, so a claimant
-                // that has left clears the conflict.
-                if (macs.Count >= 2) ReportConflict(ctx, ip, macs, verified: true);
-                else ctx.Health.Resolve($"conflict:{ip}");
+                    var macs = DistinctDevices(answers.Keys, ctx);
+                    // Unlike the passive check, only devices that answered now count, so a claimant
+                    // that has left clears the conflict.
+                    if (macs.Count >= 2) ReportConflict(ctx, ip, macs, verified: true);
+                    else ctx.Health.Resolve($"conflict:{ip}");
+                }
             }
+            catch (OperationCanceledException) { }
+            catch (Exception ex) { ctx.Log($"Network health: {ex.Message}"); }
         }
-        catch (OperationCanceledException) { }
-        catch (Exception ex) { ctx.Log($"Network health: {ex.Message}"); }
     }
 
     private static ulong Fnv(byte[] data)

@@ -109,7 +109,7 @@ public sealed class RouterAddressProbePlugin : IDiscoveryPlugin
         // give 508 targets before own-subnet addresses are removed.
         var deepTargets = ctx.Options.DeepSweep
             ? ctx.Brands.File.DeepScanRanges
-                .SelectMany(r => RangeHuntPlugin.ParseRange(r, MaxDevicesPerScan))
+                .SelectMany(r => RangeHuntPlugin.ParseRange(r))
                 .Distinct()
                 .SelectMany(net => Enumerable.Range(1, 254)
                     .Select(h => IPv4Util.FromUInt(net | (uint)h)))

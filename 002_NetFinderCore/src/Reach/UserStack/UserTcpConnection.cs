@@ -70,6 +70,7 @@ public sealed class UserTcpConnection : IDisposable
 
         // Ticks every 100 ms handle SYN retries, retransmission and the idle timeout.
         _timer = new System.Threading.Timer(_ => Tick(), null, 100, 100);
+        host.Remember(this);
         SendSyn();
     }
 
@@ -153,7 +154,8 @@ public sealed class UserTcpConnection : IDisposable
 
     private void Emit(uint seq, uint ack, TcpFlags flags, ReadOnlySpan<byte> payload, ushort mssOption = 0)
     {
-        _lastSend = DateTime.UtcNow;
+        // Only segments that take sequence space restart the retransmission clock, not bare ACKs.
+        if (!payload.IsEmpty || (flags & (TcpFlags.Syn | TcpFlags.Fin)) != 0) _lastSend = DateTime.UtcNow;
         try
         {
             _host.SendFrame(Frames.Tcp(
@@ -219,7 +221,8 @@ public sealed class UserTcpConnection : IDisposable
 
             int len = s.Payload.Length;
             bool fin = (s.Flags & TcpFlags.Fin) != 0;
-            if (len > 0 || fin)
+            // A repeated SYN-ACK means our handshake ACK was lost, so it is acknowledged again.
+            if (len > 0 || fin || (s.Flags & TcpFlags.Syn) != 0)
             {
                 if (s.Seq == _rcvNxt) // na ordem: aceita
                 {

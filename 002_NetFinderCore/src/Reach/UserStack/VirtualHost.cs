@@ -36,7 +36,9 @@ public sealed class VirtualHost : IDisposable
         var cs = CaptureSession.Open(adapter, $"arp or (ip dst host {ip} and tcp)", 50, 20000);
         var host = new VirtualHost(cs, adapter.Mac, ip);
         cs.PacketArrived += host.OnPacket;
-        cs.Start();
+        // A capture that fails to start is closed here; the caller never gets a host to dispose.
+        try { cs.Start(); }
+        catch { cs.Dispose(); throw; }
         return host;
     }
 
@@ -47,6 +49,7 @@ public sealed class VirtualHost : IDisposable
     /// </summary>
     internal ushort NextIpId() => (ushort)Interlocked.Increment(ref _ipId);
 
+    internal void Remember(UserTcpConnection c) => _conns[(c.RemoteIp, c.RemotePort, c.LocalPort)] = c;
     internal void Forget(UserTcpConnection c) => _conns.TryRemove((c.RemoteIp, c.RemotePort, c.LocalPort), out _);
 
     /// <summary>
@@ -69,8 +72,9 @@ public sealed class VirtualHost : IDisposable
         for (int attempt = 0; attempt < 3 && !tcs.Task.IsCompleted; attempt++)
         {
             SendFrame(Core.Capture.PacketBuilder.ArpRequest(Mac, Ip, ip));
-            // WhenAny does not throw on cancellation, so a cancelled token only shortens the wait.
+            // WhenAny does not throw on cancellation, so a cancelled token is checked after the wait.
             await Task.WhenAny(tcs.Task, Task.Delay(1000, ct));
+            ct.ThrowIfCancellationRequested();
         }
         if (!tcs.Task.IsCompleted)
             throw new IOException($"{ip} does not answer ARP from {Ip}.");
@@ -84,10 +88,9 @@ public sealed class VirtualHost : IDisposable
         // Ports wrap within 40000-59999; the modulo applies to the int counter, so once it goes
         // negative the result can fall below 40000.
         ushort localPort = (ushort)(40000 + Interlocked.Increment(ref _nextPort) % 20000);
+        // The constructor registers the connection (Remember) before it sends the SYN, so a very
+        // fast SYN-ACK finds its entry.
         var conn = new UserTcpConnection(this, remoteMac, Net.IPv4Util.ToUInt(remote), port, localPort);
-        // Registered after the constructor has already sent the SYN, so a very fast SYN-ACK may
-        // find no entry.
-        _conns[(conn.RemoteIp, port, localPort)] = conn;
         return conn;
     }
 
