@@ -479,7 +479,12 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 // Stale keys are collected with ToList first, because rowKeys is changed inside
                 // the loop.
-                if (_rows.Remove(key, out var gone)) Devices.Remove(gone);
+                if (_rows.Remove(key, out var gone))
+                {
+                    // As in the removal pass above, the selection does not outlive its row.
+                    if (ReferenceEquals(gone, SelectedDevice)) SelectedDevice = null;
+                    Devices.Remove(gone);
+                }
                 rowKeys.Remove(key);
             }
 
@@ -514,7 +519,8 @@ public sealed partial class MainViewModel : ObservableObject
         if (_scanStarted.HasValue)
         {
             var t = (_scanEnded ?? DateTime.Now) - _scanStarted.Value;
-            DurationText = $"Scan time {t:mm\\:ss}";
+            // Whole minutes, so a scan of over an hour does not wrap back to 00:00.
+            DurationText = $"Scan time {(int)t.TotalMinutes:00}:{t:ss}";
         }
         // Every fifth one-second tick, i.e. every 5 s, the "last seen" times are redone instead of
         // touching every row each second.
@@ -587,8 +593,11 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 StatusText = $"Connecting to {deviceIp} without changing your network settings...";
                 var virtualIp = await PickVirtualIpAsync(deviceIp);
-                relay = await DeviceRelay.StartAsync(CurrentAdapter, deviceIp, virtualIp, RelayPorts, AddLog);
-                _relays[deviceIp.ToString()] = relay;
+                var started = await DeviceRelay.StartAsync(CurrentAdapter, deviceIp, virtualIp, RelayPorts, AddLog);
+                // Another open or reach of this device may have started a relay meanwhile: keep that
+                // one and close this, so no relay is left open unlisted.
+                if (_relays.TryGetValue(deviceIp.ToString(), out relay)) started.Dispose();
+                else _relays[deviceIp.ToString()] = relay = started;
                 UpdateTempIpText();
             }
             var url = relay.LocalUrl(wantHttps);
