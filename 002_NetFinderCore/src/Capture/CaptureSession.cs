@@ -107,7 +107,10 @@ public sealed class CaptureSession : IDisposable
         if (_capturing)
             return;
         _device.OnPacketArrival += OnArrival;
-        _device.StartCapture();
+        // A capture that fails to start closes its handle, as Open does on a refused filter,
+        // since the caller is left with no running session to stop.
+        try { _device.StartCapture(); }
+        catch { Dispose(); throw; }
         _capturing = true;
     }
 

@@ -97,9 +97,8 @@ public sealed class ScanEngine : IDisposable
                 catch (Exception ex) { _log($"{plugin.Name}: {ex.Message}"); }
         };
         // Capture starts before _capture is set, so IsRunning only turns true once packets can
-        // arrive; a capture that fails to start is closed here, since Stop cannot reach it.
-        try { capture.Start(); }
-        catch { capture.Dispose(); throw; }
+        // arrive.
+        capture.Start();
         _capture = capture;
         StartedAt = DateTime.Now;
         _log($"Listening on {adapter.FriendlyName} ({adapter.MacText}), sending at most " +

@@ -36,9 +36,7 @@ public sealed class VirtualHost : IDisposable
         var cs = CaptureSession.Open(adapter, $"arp or (ip dst host {ip} and tcp)", 50, 20000);
         var host = new VirtualHost(cs, adapter.Mac, ip);
         cs.PacketArrived += host.OnPacket;
-        // A capture that fails to start is closed here; the caller never gets a host to dispose.
-        try { cs.Start(); }
-        catch { cs.Dispose(); throw; }
+        cs.Start();
         return host;
     }
 
