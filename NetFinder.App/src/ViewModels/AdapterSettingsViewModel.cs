@@ -109,7 +109,7 @@ public sealed partial class AdapterSettingsViewModel : ObservableObject
         // store.
         var original = _store.Load();
         HasOriginal = original != null;
-        OriginalText = original == null ? "" : $"Original settings saved for {original.Value.Item2}: {original.Value.Settings.Describe()}";
+        OriginalText = original == null ? "" : $"Original settings saved for {original.Value.InterfaceName}: {original.Value.Settings.Describe()}";
     }
 
     /// <summary>
@@ -374,7 +374,7 @@ public sealed partial class AdapterSettingsViewModel : ObservableObject
         var adapter = AdapterService.GetAdapters()
             .FirstOrDefault(a => string.Equals(a.Id, original.InterfaceId, StringComparison.OrdinalIgnoreCase))
             ?? adapterHint
-            ?? throw new InvalidOperationException($"Adapter {original.Item2} not found.");
+            ?? throw new InvalidOperationException($"Adapter {original.InterfaceName} not found.");
 
         await AdapterIpSettings.RunAsync(
             AdapterIpSettings.RestoreCommands(adapter.IfIndex, original.Settings), log);

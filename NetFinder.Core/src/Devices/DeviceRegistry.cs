@@ -311,9 +311,9 @@ public sealed class DeviceRegistry
         // Without a known brand, a vendor default IP still hints at one.
         string? brandHint = null;
         // A brand reported by a protocol takes precedence over one derived from the MAC prefix.
-        string? ouiBrand = e.ProtocolBrand ?? e.OuiBrand;
+        string? brand = e.ProtocolBrand ?? e.OuiBrand;
         // The default-IP hint is only computed when no brand is known and the device has an IPv4.
-        if (ouiBrand == null && shownPrimaryIPv4 != null)
+        if (brand == null && shownPrimaryIPv4 != null)
         {
             IReadOnlyList<string> candidates = _brands().BrandsWithDefaultIp(shownPrimaryIPv4);
             if (candidates.Count > 0)
@@ -328,7 +328,7 @@ public sealed class DeviceRegistry
             AllIPv4 = shownIPv4,
             IPv6 = e.IPv6.ToList(),
             Vendor = e.Vendor,
-            Brand = ouiBrand,
+            Brand = brand,
             BrandHint = brandHint,
             Name = e.Name,
             Model = e.Model,

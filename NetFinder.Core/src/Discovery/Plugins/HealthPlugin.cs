@@ -243,7 +243,7 @@ public sealed class HealthPlugin : IDiscoveryPlugin, IOwnFrameObserver
         ushort loopEtherType = 0;
         int loopCount = 0;
         bool storm = false;
-        int stormSeconds = 0;
+        int framesLastSecond = 0;
 
         lock (_dupLock)
         {
@@ -255,7 +255,7 @@ public sealed class HealthPlugin : IDiscoveryPlugin, IOwnFrameObserver
                 _stormSeconds = _broadcastThisSecond >= StormFramesPerSecond ? _stormSeconds + 1 : 0;
                 // The count of the second just finished, captured for the report text before it is
                 // reset.
-                stormSeconds = _broadcastThisSecond;
+                framesLastSecond = _broadcastThisSecond;
                 // Equality makes the report fire once when the streak reaches three seconds; it
                 // fires again only after the streak breaks and builds up anew.
                 storm = _stormSeconds == StormSeconds;
@@ -304,7 +304,7 @@ public sealed class HealthPlugin : IDiscoveryPlugin, IOwnFrameObserver
                 Key = "storm",
                 Kind = HealthKind.BroadcastStorm,
                 Title = "Broadcast storm",
-                Detail = $"About {stormSeconds:N0} broadcast frames per second for {StormSeconds}+ seconds. " +
+                Detail = $"About {framesLastSecond:N0} broadcast frames per second for {StormSeconds}+ seconds. " +
                          "Usually a switching loop or a faulty device.",
             });
         }

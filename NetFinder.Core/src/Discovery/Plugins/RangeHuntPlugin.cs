@@ -162,7 +162,7 @@ public sealed class RangeHuntPlugin : IDiscoveryPlugin
         for (int n = 0; n < 256; n++) { yield return IPAddress.Parse($"192.168.{n}.1"); yield return IPAddress.Parse($"192.168.{n}.2"); yield return IPAddress.Parse($"192.168.{n}.254"); }  // 192.168.x
         for (int n = 0; n < 256; n++) { yield return IPAddress.Parse($"10.0.{n}.1"); yield return IPAddress.Parse($"10.0.{n}.254"); }                                                    // 10.0.x
         for (int n = 1; n < 256; n++) { yield return IPAddress.Parse($"10.{n}.0.1"); }                                                                                                // 10.x.0
-        for (int n = 16; n < MaxSweepsPerRound; n++) { yield return IPAddress.Parse($"172.{n}.0.1"); yield return IPAddress.Parse($"172.{n}.1.1"); }                                   // 172.16-31
+        for (int n = 16; n < 32; n++) { yield return IPAddress.Parse($"172.{n}.0.1"); yield return IPAddress.Parse($"172.{n}.1.1"); }                                   // 172.16-31
     }
 
     /// <summary>
