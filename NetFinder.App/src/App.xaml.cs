@@ -94,7 +94,7 @@ public partial class App : Application
             {
                 // A failure to open the browser is ignored because the app is shutting down
                 // anyway.
-                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://npcap.com/#download") { UseShellExecute = true }); }
+                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(NetFinder.Core.Capture.AdapterService.NpcapDownloadUrl) { UseShellExecute = true }); }
                 catch { }
             }
             Shutdown(1);

@@ -69,10 +69,7 @@ public sealed class ScanEngine : IDisposable
         // Wireless adapters get their own, separate rate ceilings from the catalogue.
         int maxPps = adapter.IsWireless ? brands.File.MaxPacketsPerSecondWifi : brands.File.MaxPacketsPerSecond;
         int maxUni = adapter.IsWireless ? brands.File.MaxUnicastPerSecondWifi : brands.File.MaxUnicastPerSecond;
-        var capture = CaptureSession.Open(adapter,
-            "arp or icmp6 or ether proto 0x88cc or ether proto 0x9000 or ether dst 01:00:0c:cc:cc:cc " +
-            "or (udp and (port 67 or port 68 or port 137 or port 138 or port 1900 or port 5353 or port 5678 or port 10001)) " +
-            "or (ip and (ether broadcast or ether multicast))", maxPps, maxUni);
+        var capture = CaptureSession.Open(adapter, CaptureSession.DefaultFilter, maxPps, maxUni);
         // The shared board is injected so issues survive Stop and Start and the engine's Health
         // property sees them.
         var ctx = new ScanContext(adapter, _registry, brands, options, capture.Send, _log)

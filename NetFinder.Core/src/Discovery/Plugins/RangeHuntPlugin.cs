@@ -60,14 +60,14 @@ public sealed class RangeHuntPlugin : IDiscoveryPlugin
         {
             // A range counts once any MAC answering in it is not a proxy:
             // 16 ranges or fewer, and not flagged by the registry.
-            if (macs.Keys.Any(m => _netsByMac.TryGetValue(m, out var nets) && nets.Count <= 16
+            if (macs.Keys.Any(m => _netsByMac.TryGetValue(m, out var nets) && nets.Count <= DeviceRegistry.ProxyArpRangeLimit
                     && !ctx.Registry.IsProxyArpMac(MacUtil.Parse(m))))
                 _seenNets.TryAdd(net, 0);
         }
     }
 
     private IEnumerable<string> ProxyMacs()
-        => _netsByMac.Where(kv => kv.Value.Count > 16).Select(kv => kv.Key);
+        => _netsByMac.Where(kv => kv.Value.Count > DeviceRegistry.ProxyArpRangeLimit).Select(kv => kv.Key);
 
     // Addresses whose whole /24 was already swept since the last hunt.
     private readonly HashSet<uint> _swept = [];

@@ -23,8 +23,8 @@ public sealed class SubnetSweepPlugin : IDiscoveryPlugin
         // Two passes: the second catches hosts that missed the first.
         for (int pass = 0; pass < 2; pass++)
         {
-            // Every pass resends to every target; 32 is passed to the pacer.
-            await Pacer.SendAsync(ctx, targets.Select(x => PacketBuilder.ArpRequest(ctx.OurMac, x.Src, x.Target)), ct, 32);
+            // Every pass resends to every target, in the pacer's usual bursts.
+            await Pacer.SendAsync(ctx, targets.Select(x => PacketBuilder.ArpRequest(ctx.OurMac, x.Src, x.Target)), ct, Pacer.BurstSize);
             await Task.Delay(1500, ct);
         }
     }
