@@ -672,8 +672,7 @@ public sealed partial class MainViewModel : ObservableObject
         var row = SelectedDevice;
         if (row?.IPv4 is null) return;
         ToolOutput = $"Pinging {row.IPv4}...";
-        var r = await DeviceTools.PingAsync(row.IPv4);
-        ToolOutput = r;
+        ToolOutput = await DeviceTools.PingAsync(row.IPv4);
     }
 
     [RelayCommand(CanExecute = nameof(HasIp))]
@@ -774,8 +773,7 @@ public sealed partial class MainViewModel : ObservableObject
             await OuiDatabase.DownloadUpdateAsync(AppPaths.OuiUpdateDir, progress);
             // The load runs off the UI thread; _oui is swapped only after it succeeds, so a failed
             // update leaves the old copy in use.
-            var reloaded = await Task.Run(() => OuiDatabase.Load(AppPaths.OuiUpdateDir));
-            _oui = reloaded;
+            _oui = await Task.Run(() => OuiDatabase.Load(AppPaths.OuiUpdateDir));
             _registry.RefreshVendors();
             VendorDbText = $"Vendor database: {_oui.Count:N0} prefixes ({_oui.SourceDescription})";
             StatusText = "Vendor database updated.";
@@ -860,8 +858,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (!IsScanning) { LoopTestResult = "Start a scan first."; return; }
         LoopTestResult = "Testing (3 s)...";
-        var result = await _engine.RunLoopTestAsync();
-        LoopTestResult = "Loop test: " + result;
+        LoopTestResult = "Loop test: " + await _engine.RunLoopTestAsync();
     }
 
     [RelayCommand]

@@ -119,8 +119,8 @@ public sealed class DeviceRegistry
         if (a[0] != b[0] || a[1] != b[1] || a[2] != b[2]) return false;
         // Packs bytes 3 to 5 into one 24-bit number; for example 00:00:3F and 00:00:7F differ by
         // 64 and still count as siblings.
-        long na = (long)(a[3] << 16 | a[4] << 8 | a[5]);
-        long nb = (long)(b[3] << 16 | b[4] << 8 | b[5]);
+        long na = a[3] << 16 | a[4] << 8 | a[5];
+        long nb = b[3] << 16 | b[4] << 8 | b[5];
         return Math.Abs(na - nb) <= 64;
     }
 

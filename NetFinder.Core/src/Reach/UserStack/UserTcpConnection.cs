@@ -127,9 +127,7 @@ public sealed class UserTcpConnection : IDisposable
         // The FIN's sequence number is left out, so inflight equals the offset of the next unsent
         // byte in _sendBuf.
         int inflight = (int)(_sndNxt - _sndUna) - (_finSent ? 1 : 0);
-        int sent = inflight;
-
-        int bufOffset = sent;
+        int bufOffset = inflight;
         while (bufOffset < _sendBuf.Count && inflight < window)
         {
             // Each segment is limited by the smaller MSS and by the room left in buffer and

@@ -60,7 +60,6 @@ public sealed class VirtualHost : IDisposable
         if (_arp.TryGetValue(key, out var cached))
             return cached;
 
-        byte[]? mac = null;
         // ARP feito daqui: nenhum socket do host chega perto desse IP
         var tcs = _arpWaiters.GetOrAdd(key, _ => new TaskCompletionSource<byte[]>(
             TaskCreationOptions.RunContinuationsAsynchronously));
@@ -76,8 +75,7 @@ public sealed class VirtualHost : IDisposable
         }
         if (!tcs.Task.IsCompleted)
             throw new IOException($"{ip} does not answer ARP from {Ip}.");
-        mac = await tcs.Task;
-        return mac;
+        return await tcs.Task;
     }
 
     /// <summary>Conexão nova com o lado da estação: nasce por baixo (o par responde nosso SYN).</summary>
@@ -88,8 +86,7 @@ public sealed class VirtualHost : IDisposable
         ushort localPort = (ushort)(40000 + Interlocked.Increment(ref _nextPort) % 20000);
         // The constructor registers the connection (Remember) before it sends the SYN, so a very
         // fast SYN-ACK finds its entry.
-        var conn = new UserTcpConnection(this, remoteMac, Net.IPv4Util.ToUInt(remote), port, localPort);
-        return conn;
+        return new UserTcpConnection(this, remoteMac, Net.IPv4Util.ToUInt(remote), port, localPort);
     }
 
     private void OnPacket(PacketContext p)
