@@ -18,7 +18,7 @@ public static class AppInfo
     private static string ProductVersion()
     {
         string? v = typeof(AppInfo).Assembly
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             ?? typeof(AppInfo).Assembly.GetName().Version?.ToString(3);
         // Only the part before the first '+' is kept, so a build-metadata suffix never shows in
         // the title; with no version attributes at all this yields "0.0.0".

@@ -73,7 +73,7 @@ public sealed partial class DeviceRowViewModel : ObservableObject
 
     [ObservableProperty] private bool _hasConflict;
 
-    public bool IsMikroTik => string.Equals(Snapshot.Brand, "MikroTik", System.StringComparison.OrdinalIgnoreCase);
+    public bool IsMikroTik => string.Equals(Snapshot.Brand, "MikroTik", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Addresses in other /24 ranges than the row's own.</summary>
     public IReadOnlyList<IPAddress> OtherRangeIps =>
@@ -121,7 +121,7 @@ public sealed partial class DeviceRowViewModel : ObservableObject
     {
         // Uses local time, so LastSeen is expected in local time too. The 5 s, 1 min and 1 h steps
         // give "just now", then "42 s ago", then "17 min ago", then a clock time.
-        var age = System.DateTime.Now - Snapshot.LastSeen;
+        var age = DateTime.Now - Snapshot.LastSeen;
         // A row drops to offline once it has not been seen for the full OnlineWindow. This only
         // changes when RefreshTime is called again, so it needs periodic calls to stay current.
         IsOnline = age < OnlineWindow;
@@ -171,8 +171,8 @@ public sealed partial class DeviceRowViewModel : ObservableObject
 
         // Terms are split on spaces and every one must appear in the combined text, in any order
         // and ignoring case. A blank search matches every row.
-        return search.Split(' ', System.StringSplitOptions.RemoveEmptyEntries)
-                     .All(term => hay.Contains(term, System.StringComparison.OrdinalIgnoreCase));
+        return search.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                     .All(term => hay.Contains(term, StringComparison.OrdinalIgnoreCase));
     }
 
     public string DetailsText(BrandCatalog? brands)

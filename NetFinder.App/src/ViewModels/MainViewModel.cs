@@ -459,7 +459,7 @@ public sealed partial class MainViewModel : ObservableObject
 
             // One row per /24 range the device answered from. A proxy-ARP device, or one
             // with a single address, gets one row keyed by its MAC.
-            var wanted = new List<(string key, System.Net.IPAddress? ip)>();
+            var wanted = new List<(string key, IPAddress? ip)>();
             // Proxy-ARP devices answer for many addresses, so splitting them by range would invent
             // rows; they and single-address devices keep one row keyed by the MAC alone.
             if (s.IsProxyArp || s.AllIPv4.Count <= 1)
@@ -837,7 +837,7 @@ public sealed partial class MainViewModel : ObservableObject
         UpdateHealthText();
     }
 
-    private bool IsConflictIp(System.Net.IPAddress? ip)
+    private bool IsConflictIp(IPAddress? ip)
         => ip is not null && Issues.Any(x =>
             x.Active && x.Kind == HealthKind.IpConflict && ip.Equals(x.Ip));
 
@@ -981,7 +981,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Runs the action on the UI thread (directly when already there).</summary>
     private static void Dispatch(Action a)
     {
-        var d = System.Windows.Application.Current?.Dispatcher;
+        var d = Application.Current?.Dispatcher;
         // Without an application dispatcher, the action runs on the calling thread.
         if (d is null || d.CheckAccess()) a();
         else d.BeginInvoke(a);

@@ -13,7 +13,7 @@ public sealed record AdapterIPv4(IPAddress Address, int PrefixLength)
     /// <summary>
     /// Does this address's subnet contain <paramref name="ip"/>?
     /// </summary>
-    public bool Contains(IPAddress ip) => Net.IPv4Util.InSubnet(ip, Address, PrefixLength);
+    public bool Contains(IPAddress ip) => IPv4Util.InSubnet(ip, Address, PrefixLength);
 }
 
 /// <summary>

@@ -36,7 +36,7 @@ public static class AdapterService
             _ = CaptureDeviceList.Instance.Count;
             return null;
         }
-        catch (System.Exception ex) when (ex is DllNotFoundException
+        catch (Exception ex) when (ex is DllNotFoundException
                                               or PcapException
                                               or BadImageFormatException
                                               or TypeInitializationException)

@@ -12,8 +12,8 @@ public sealed class LldpCdpPlugin : IDiscoveryPlugin
 {
     public string Name => "LLDP/CDP";
 
-    public System.Threading.Tasks.Task RunActiveAsync(ScanContext ctx, CancellationToken ct)
-        => System.Threading.Tasks.Task.CompletedTask;
+    public Task RunActiveAsync(ScanContext ctx, CancellationToken ct)
+        => Task.CompletedTask;
 
     public void OnPacket(PacketContext p, ScanContext ctx)
     {

@@ -30,7 +30,7 @@ public sealed class VirtualHost : IDisposable
         IpUInt = Net.IPv4Util.ToUInt(ip);
     }
 
-    public static VirtualHost Start(Core.Capture.AdapterInfo adapter, System.Net.IPAddress ip)
+    public static VirtualHost Start(AdapterInfo adapter, System.Net.IPAddress ip)
     {
         // só o que interessa ao host virtual: ARP e o tráfego destinado a ele
         var cs = CaptureSession.Open(adapter, $"arp or (ip dst host {ip} and tcp)", 50, 20000);
@@ -68,7 +68,7 @@ public sealed class VirtualHost : IDisposable
         // task.
         for (int attempt = 0; attempt < 3 && !tcs.Task.IsCompleted; attempt++)
         {
-            SendFrame(Core.Capture.PacketBuilder.ArpRequest(Mac, Ip, ip));
+            SendFrame(PacketBuilder.ArpRequest(Mac, Ip, ip));
             // WhenAny does not throw on cancellation, so a cancelled token is checked after the wait.
             await Task.WhenAny(tcs.Task, Task.Delay(1000, ct));
             ct.ThrowIfCancellationRequested();
