@@ -12,7 +12,7 @@ public sealed class ScanOptions
     /// <summary>Passive = only watch traffic, no frames sent.</summary>
     public bool PassiveOnly { get; init; }
     /// <summary>
-    /// DeepSweep is only stored here; nothing in these files reads it.
+    /// Deep sweep: the router address probe also sweeps brands.json's deepScanRanges.
     /// </summary>
     public bool DeepSweep { get; init; }
 

@@ -29,7 +29,7 @@ public sealed class ScanEngine : IDisposable
         Health.HealthBoard? health = null)
     {
         _health = health ?? new Health.HealthBoard();
-                _registry = registry;
+        _registry = registry;
         _brands = brands;
         _log = log;
         _pluginFactory = pluginFactory ?? CreateDefaultPlugins;

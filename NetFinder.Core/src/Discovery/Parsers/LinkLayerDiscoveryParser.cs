@@ -138,8 +138,6 @@ public static class LinkLayerDiscoveryParser
         return null;
     }
 
-    private static string Format(ReadOnlySpan<byte> mac) => MacUtil.Format(mac);
-
     private static string? Text(ReadOnlySpan<byte> v)
     {
         // Empty or blank TLVs become null, so they don't count toward the record-presence checks.
