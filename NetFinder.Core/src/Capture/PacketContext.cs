@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Net;
 using PacketDotNet;
-using PacketDotNet.Utils;
 
 namespace NetFinder.Core.Capture;
 

@@ -5,7 +5,6 @@ using NetFinder.Core.Capture;
 using NetFinder.Core.Devices;
 using NetFinder.Core.Health;
 using NetFinder.Core.Net;
-using PacketDotNet;
 
 namespace NetFinder.Core.Discovery.Plugins;
 

@@ -1,7 +1,6 @@
 using NetFinder.Core.Capture;
 using NetFinder.Core.Devices;
 using NetFinder.Core.Discovery.Parsers;
-using PacketDotNet;
 
 namespace NetFinder.Core.Discovery.Plugins;
 

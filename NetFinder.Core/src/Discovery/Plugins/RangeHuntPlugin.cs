@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using NetFinder.Core.Capture;
 using NetFinder.Core.Devices;
-using NetFinder.Core.Discovery.Parsers;
 using NetFinder.Core.Net;
 
 namespace NetFinder.Core.Discovery.Plugins;
