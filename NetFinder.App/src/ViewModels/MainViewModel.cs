@@ -488,15 +488,15 @@ public sealed partial class MainViewModel : ObservableObject
                 rowKeys.Remove(key);
             }
 
-            foreach (var (key, prefer) in wanted)
+            foreach (var (key, rangeIp) in wanted)
             {
                 if (_rows.TryGetValue(key, out var existing))
                 {
-                    existing.Update(s, CurrentAdapter, prefer);
+                    existing.Update(s, CurrentAdapter, rangeIp);
                 }
                 else
                 {
-                    existing = new DeviceRowViewModel(s, CurrentAdapter, prefer);
+                    existing = new DeviceRowViewModel(s, CurrentAdapter, rangeIp);
                     _rows[key] = existing;
                     rowKeys.Add(key);
                     Devices.Add(existing);

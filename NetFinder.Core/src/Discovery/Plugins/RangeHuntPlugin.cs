@@ -86,8 +86,8 @@ public sealed class RangeHuntPlugin : IDiscoveryPlugin
             foreach (var net in never)
             {
                 lock (_swept) _swept.Add(net);
-                var unseen = Enumerable.Range(1, 254).Select(h => IPv4Util.FromUInt(net | (uint)h)).ToList();
-                await ProbeAsync(ctx, unseen, true, ct);
+                var hosts = Enumerable.Range(1, 254).Select(h => IPv4Util.FromUInt(net | (uint)h)).ToList();
+                await ProbeAsync(ctx, hosts, true, ct);
                 var answered = _answered.Keys.Count(a => Net24(a) == net);
                 if (verbose) ctx.Log($"Swept {IPv4Util.FromUInt(net)}/24: {answered} address(es) answered.");
             }
@@ -124,8 +124,8 @@ public sealed class RangeHuntPlugin : IDiscoveryPlugin
             {
                 ctx.Log($"Range hunt: asked {targets.Count} gateway addresses, {newNets} other range(s) answered.");
 
-                foreach (var id in ProxyMacs())
-                    ctx.Log($"Range hunt: {id} answers in many ranges (proxy ARP); ignoring those answers.");
+                foreach (var mac in ProxyMacs())
+                    ctx.Log($"Range hunt: {mac} answers in many ranges (proxy ARP); ignoring those answers.");
             }
         }
 

@@ -207,9 +207,9 @@ public sealed class RouterAddressProbePlugin : IDiscoveryPlugin
             // 2 prefixes × 256 subnets × each octet: three octets give up to 1536 targets.
             for (int n = 0; n < 256; n++)
             {
-                foreach (var d in octets)
+                foreach (var octet in octets)
                 {
-                    var ip = IPAddress.Parse($"{prefix}.{n}.{d}");
+                    var ip = IPAddress.Parse($"{prefix}.{n}.{octet}");
                     if (!ctx.Adapter.IsInOwnSubnet(ip)) yield return ip;
                 }
             }
