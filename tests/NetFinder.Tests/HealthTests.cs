@@ -60,7 +60,9 @@ public class HealthTests
             plugin.OnPacket(Claim("00:00:5e:00:53:01", ip), ctx);
             plugin.OnPacket(Claim("00:00:5e:00:53:77", ip), ctx);
         }
-        await Task.Delay(3000);
+        // The check takes about two seconds; a busy test run may take longer.
+        for (int i = 0; i < 100 && !ctx.Health.Snapshot().Any(x => x.Key == "conflict:10.99.0.10"); i++)
+            await Task.Delay(100);
         cts.Cancel();
 
         Assert.True(failed);
