@@ -431,13 +431,7 @@ public sealed partial class MainViewModel : ObservableObject
             _pending.TryRemove(removedMac, out _);
             if (_rowKeysByMac.Remove(removedMac, out var keys))
                 foreach (var key in keys)
-                    if (_rows.Remove(key, out var row))
-                    {
-                        // Clear the selection before removing the row so the device tools and
-                        // details do not keep pointing at a row that is gone.
-                        if (ReferenceEquals(row, SelectedDevice)) SelectedDevice = null;
-                        Devices.Remove(row);
-                    }
+                    RemoveRow(key);
         }
 
         // Nothing pending: return early, but still rewrite the count, since relay changes alter
@@ -479,12 +473,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 // Stale keys are collected with ToList first, because rowKeys is changed inside
                 // the loop.
-                if (_rows.Remove(key, out var gone))
-                {
-                    // As in the removal pass above, the selection does not outlive its row.
-                    if (ReferenceEquals(gone, SelectedDevice)) SelectedDevice = null;
-                    Devices.Remove(gone);
-                }
+                RemoveRow(key);
                 rowKeys.Remove(key);
             }
 
@@ -512,6 +501,15 @@ public sealed partial class MainViewModel : ObservableObject
 
         var n = _rowKeysByMac.Count;
         DeviceCountText = n == 1 ? "1 device" : $"{n} devices";
+    }
+
+    private void RemoveRow(string key)
+    {
+        if (!_rows.Remove(key, out var row)) return;
+        // Clear the selection before removing the row so the device tools and details do not
+        // keep pointing at a row that is gone.
+        if (ReferenceEquals(row, SelectedDevice)) SelectedDevice = null;
+        Devices.Remove(row);
     }
 
     private void Clock()
